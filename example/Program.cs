@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using NortaTia.Extensions;
 
 var builder = WebApplication.CreateBuilder(args);
