@@ -26,7 +26,6 @@ public class HoneyPotFormTagHelper : FormTagHelper
     /// <inheritdoc />
     public override void Process(TagHelperContext context, TagHelperOutput output)
     {
-        output.Attributes.RemoveAll(HtmlActionAttributeName);
         output.Attributes.RemoveAll("asp-action");
         output.Attributes.RemoveAll("asp-controller");
         output.Attributes.RemoveAll("asp-route-*");

@@ -3,9 +3,12 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.AspNetCore.Razor.TagHelpers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using NortaTia.Extensions;
+using NortaTia.TagHelpers;
 using Xunit;
 
 namespace NortaTia.Tests;
@@ -37,6 +40,18 @@ public class AntiForgeryTests(WebApplicationFactory<Program> factory) : IClassFi
         Assert.StartsWith("AntiForgery=", cookie);
         Assert.Contains("; path=/;", cookie);
         Assert.Contains("; samesite=strict", cookie);
+    }
+
+    [Fact]
+    public void FormKeepsItsOwnAction()
+    {
+        var helper = new HoneyPotFormTagHelper(factory.Services.GetRequiredService<IHtmlGenerator>());
+        var output = new TagHelperOutput("form", new TagHelperAttributeList { { "action", "/Home/Index" } },
+            (_, _) => Task.FromResult<TagHelperContent>(new DefaultTagHelperContent()));
+        helper.Process(new TagHelperContext(new TagHelperAttributeList(), new Dictionary<object, object>(), "form"), output);
+
+        Assert.Equal("/Home/Index", output.Attributes["action"]?.Value);
+        Assert.Contains("validNamePotBrivonor", output.PostContent.GetContent());
     }
 
     [Fact]
