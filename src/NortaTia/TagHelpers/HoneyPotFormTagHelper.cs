@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Razor.TagHelpers;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.TagHelpers;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using NortaTia.Middlewares;
 
 namespace NortaTia.TagHelpers;
 
@@ -47,7 +48,7 @@ public class HoneyPotFormTagHelper : FormTagHelper
             {
                 { "type", "text" },
                 { "autocomplete", "off" },
-                { "name", "validNamePotBrivonor" },
+                { "name", HoneyPotMiddleware.HoneyPotName },
                 { "value", "" },
                 { "style", "width:0; height:0;visibility:hidden;" }
             }
