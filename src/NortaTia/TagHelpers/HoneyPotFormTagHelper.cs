@@ -41,7 +41,7 @@ public class HoneyPotFormTagHelper : FormTagHelper
 
     private TagBuilder CreateHoneyPotTag()
     {
-        TagBuilder honeyPotField = new("input")
+        return new TagBuilder("input")
         {
             TagRenderMode = TagRenderMode.SelfClosing,
             Attributes =
@@ -53,7 +53,6 @@ public class HoneyPotFormTagHelper : FormTagHelper
                 { "style", "width:0; height:0;visibility:hidden;" }
             }
         };
-        return honeyPotField;
     }
 
     private bool GetAntiForgeryDefault(TagHelperOutput output)
